@@ -479,6 +479,7 @@ namespace UpdateApplication
                                 break;
                             }
                         }
+                        streamWriter.Close();
                     }
                 }
                 result = true;
