@@ -122,7 +122,7 @@ namespace UpdateApplication
                         // current directory.
                         info.FileName = "ProjectCost.exe";
                         info.WindowStyle = ProcessWindowStyle.Normal;
-                        info.WorkingDirectory = Application.StartupPath + "\\";
+                        info.WorkingDirectory = Application.StartupPath;
                         app.StartInfo = info;
                         app.StartInfo.UseShellExecute = false;
                         app.Start();
