@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Win32;
 using Xunit;
 
 namespace UpdateApplication.Tests
@@ -123,6 +124,34 @@ namespace UpdateApplication.Tests
             string text = Path.Combine(root, "text.zip");
             File.WriteAllText(text, "not a zip archive");
             Assert.False(form.unZipFile(text, dir));
+        }
+
+        [Fact]
+        public void UnRAR_HandsTheArchiveToTheRegisteredProgram()
+        {
+            // The stand-in in the checkout's stubs/, above the test build's folder.
+            DirectoryInfo up = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(up.FullName, "stubs", "WinRAR.sh")))
+            {
+                up = up.Parent;
+            }
+            string stub = Path.Combine(up.FullName, "stubs", "WinRAR.sh");
+            string key = @"Applications\WinRAR.exe\shell\open\command";
+            using (RegistryKey rk = Registry.ClassesRoot.CreateSubKey(key))
+            {
+                rk.SetValue("", "\"" + stub + "\" \"%1\"");
+            }
+            try
+            {
+                string zip = MakeZip(Path.Combine(root, "r.zip"), null, "a.txt", "one", "sub/b.txt", "two");
+                Assert.True(form.UnRAR(dir, root, zip));
+                Assert.Equal("one", Read("a.txt"));
+                Assert.Equal("two", Read("sub/b.txt"));
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKeyTree(@"Applications\WinRAR.exe");
+            }
         }
     }
 }
