@@ -6,6 +6,7 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
@@ -171,13 +172,14 @@ namespace UpdateApplication
                 {
                     if (process.Start())    //开始进程
                     {
-                        // 0 waits without limit; otherwise at most outtime milliseconds pass
-                        // before the output is read.
+                        // 0 waits without limit; otherwise at most outtime milliseconds. The output
+                        // is read meanwhile, so a full pipe can't stall the command.
+                        Task<string> reading = process.StandardOutput.ReadToEndAsync();
                         if (outtime == 0)
                             process.WaitForExit();
                         else
                             process.WaitForExit(outtime);    //等待进程结束，等待时间为指定的毫秒
-                        output = process.StandardOutput.ReadToEnd();    //读取进程的输出
+                        output = reading.Result;    //读取进程的输出
                     }
                 }
                 catch
@@ -201,9 +203,10 @@ namespace UpdateApplication
         {
             // All errors are swallowed; DBF and Province keep whatever was set before the failing
             // step.
+            SQLiteConnection conn = null;
             try
             {
-                SQLiteConnection conn = new SQLiteConnection(connStr);
+                conn = new SQLiteConnection(connStr);
                 try
                 {
                     conn.Open();//打开连接
@@ -234,6 +237,7 @@ namespace UpdateApplication
             }
             catch (Exception ex)
             {
+                if (conn != null) conn.Dispose();
             }
         }
 
@@ -372,15 +376,19 @@ namespace UpdateApplication
 
                         int b = 0;
                         // destPath always ends in a backslash, so b is found. Example: destPath
-                        // C:\App\ and entry sub\a.dll give C:\App\sub\a.dll, with parent
+                        // C:\App\ and entry sub/a.dll give C:\App\sub/a.dll, with parent
                         // C:\App\sub.
-                        b = strFilename.LastIndexOf("\\");
+                        b = strFilename.LastIndexOfAny(new char[] { '\\', '/' });
 
 
                         string strFilename2 = strFilename.Substring(0, b);
                         if (!Directory.Exists(strFilename2))
                         {
                             Directory.CreateDirectory(strFilename2);
+                        }
+                        if (theEntry.IsDirectory)
+                        {
+                            continue;
                         }
                     }
                     FileStream streamWriter = File.Create(strFilename);
@@ -390,8 +398,7 @@ namespace UpdateApplication
                     try
                     {
                         // Copies the current entry in _size-byte chunks until Read returns 0 at
-                        // the entry's end. A read error is swallowed, and the file keeps what was
-                        // written so far.
+                        // the entry's end. A read error, such as a wrong password, fails the call.
                         while (true)
                         {
                             size = s.Read(data, 0, data.Length);
@@ -406,7 +413,9 @@ namespace UpdateApplication
                         }
                     }
                     catch
-                    { }
+                    {
+                        return false;
+                    }
                     finally
                     {
                         streamWriter.Close();
@@ -464,6 +473,7 @@ namespace UpdateApplication
                             continue;
                         }
 
+                        Directory.CreateDirectory(Path.GetDirectoryName(strNewFile));
                         streamWriter = File.Create(strNewFile);
                         int size = 2048;
                         byte[] data = new byte[2048];
@@ -521,10 +531,13 @@ namespace UpdateApplication
             string strFileName = " ";
 
             bool isTrue = false;
+            ZipInputStream s = null;
             try
             {
                 //获取Zip压缩文件
-                ZipInputStream s = new ZipInputStream(File.OpenRead(TargetFile.Trim()));
+                s = new ZipInputStream(File.OpenRead(TargetFile.Trim()));
+                // Stays true unless a core library or ProjectCost.exe can't be written.
+                isTrue = true;
                 ZipEntry theEntry;
                 string strReturnUnZipFileName = fileDir;
                 string rootDir = " ";
@@ -581,11 +594,12 @@ namespace UpdateApplication
                     {
                         // A file that cannot be written, for example one still locked, is skipped,
                         // and extraction continues with the next entry.
+                        FileStream streamWriter = null;
                         try
                         {
                             // File.Create overwrites an existing file, so installed files are
                             // replaced in place.
-                            FileStream streamWriter = File.Create(strReturnUnZipFileName + "\\" + strFilename);
+                            streamWriter = File.Create(strReturnUnZipFileName + "\\" + strFilename);
                             int size = _size;
                             byte[] data = new byte[size];
                             while (true)
@@ -604,7 +618,8 @@ namespace UpdateApplication
                         }
                         catch
                         {
-                            if (strFilename.ToLower().Contains("model.dll") || strFilename.ToLower().Contains("bll.dll") || strFilename.ToLower().Contains("dal.dll") || strFilename.ToLower().Contains("dbtools.dll") || strFilename.ToLower().Contains("projectCost.exe"))
+                            if (streamWriter != null) streamWriter.Close();
+                            if (strFilename.ToLower().Contains("model.dll") || strFilename.ToLower().Contains("bll.dll") || strFilename.ToLower().Contains("dal.dll") || strFilename.ToLower().Contains("dbtools.dll") || strFilename.ToLower().Contains("projectcost.exe"))
                             {
                                 isTrue = false;
                             }
@@ -612,10 +627,10 @@ namespace UpdateApplication
                     }
                 }
                 s.Close();
-                isTrue = true;
             }
             catch
             {
+                if (s != null) s.Close();
                 isTrue = false;
             }
             return isTrue;
@@ -657,7 +672,7 @@ namespace UpdateApplication
 
                 // x extracts archive rarName into path; -y answers yes to every prompt, so
                 // existing files are overwritten.
-                string cmd = string.Format("x {0} {1} -y", rarName, path);
+                string cmd = string.Format("x \"{0}\" \"{1}\" -y", rarName, path);
                 ProcessStartInfo Info = new ProcessStartInfo();
                 Info.FileName = tmp;
                 Info.Arguments = cmd;
@@ -665,10 +680,10 @@ namespace UpdateApplication
                 Process Proc = new Process();
                 Proc.StartInfo = Info;
                 Proc.Start();
-                // WaitForExit without a timeout blocks until WinRAR ends, so state reports that it
-                // ran to exit, not whether extraction succeeded.
+                // WaitForExit without a timeout blocks until WinRAR ends; state is true only when
+                // it reports success with exit code 0.
                 Proc.WaitForExit();
-                if (Proc.HasExited)
+                if (Proc.HasExited && Proc.ExitCode == 0)
                 {
                     state = true;
                 }

@@ -89,22 +89,30 @@ namespace UpdateApplication.Tests
         }
 
         [Fact]
-        public void DeCompressFile_ExtractsWithItsPassword()
+        public void DeCompressFile_ExtractsWithItsPassword_FailsOnDamagedEntry()
         {
-            string zip = MakeZip(Path.Combine(root, "p.zip"), "<zip-password>", "a.txt", "one", "b.dll", "two");
+            string zip = MakeZip(Path.Combine(root, "p.zip"), "<zip-password>", "a.txt", "one", "sub/", "", "sub/b.dll", "two");
             Assert.True(form.DeCompressFile(zip, dir));
             Assert.Equal("one", Read("a.txt"));
-            Assert.Equal("two", Read("b.dll"));
+            Assert.Equal("two", Read("sub/b.dll"));
+
+            // A damaged entry (here its CRC, at byte 14 of its header) fails the read, and so the call.
+            zip = MakeZip(Path.Combine(root, "q.zip"), null, "a.txt", "one");
+            byte[] bytes = File.ReadAllBytes(zip);
+            bytes[14] ^= 0xFF;
+            File.WriteAllBytes(zip, bytes);
+            Assert.False(form.unzipDirectory(zip, dir, "", null));
         }
 
         [Fact]
         public void UnZip_WritesFoldersAndFiles_SkipsEscapes_FailsOnMissingOrWrongPassword()
         {
-            string zip = MakeZip(Path.Combine(root, "u.zip"), "pw", "sub/", "", "sub/a.txt", "one", "b.txt", "two", "../x.dll", "out");
+            string zip = MakeZip(Path.Combine(root, "u.zip"), "pw", "sub/", "", "sub/a.txt", "one", "b.txt", "two", "../x.dll", "out", "new/c.txt", "three");
             Assert.True(form.UnZip(zip, dir, "pw"));
             Assert.True(Directory.Exists(Path.Combine(dir, "sub")));
             Assert.Equal("one", Read("sub/a.txt"));
             Assert.Equal("two", Read("b.txt"));
+            Assert.Equal("three", Read("new/c.txt"));
             Assert.False(File.Exists(Path.Combine(root, "x.dll")));
 
             Assert.False(form.UnZip(Path.Combine(root, "missing.zip"), dir, "pw"));
@@ -112,7 +120,7 @@ namespace UpdateApplication.Tests
         }
 
         [Fact]
-        public void unZipFile_WritesSubfolders_SkipsEscapes_FailsOnNonZip()
+        public void unZipFile_WritesSubfolders_SkipsEscapes_FailsOnNonZipOrLockedLibrary()
         {
             Directory.CreateDirectory(dir);
             string zip = MakeZip(Path.Combine(root, "f.zip"), null, "a.txt", "one", "sub/b.txt", "two", "../x.dll", "out");
@@ -124,6 +132,13 @@ namespace UpdateApplication.Tests
             string text = Path.Combine(root, "text.zip");
             File.WriteAllText(text, "not a zip archive");
             Assert.False(form.unZipFile(text, dir));
+
+            // A main library that is still held open can't be replaced: the update fails.
+            using (File.Open(Path.Combine(dir, "BLL.dll"), FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                zip = MakeZip(Path.Combine(root, "g.zip"), null, "BLL.dll", "new");
+                Assert.False(form.unZipFile(zip, dir));
+            }
         }
 
         [Fact]
@@ -143,10 +158,15 @@ namespace UpdateApplication.Tests
             }
             try
             {
-                string zip = MakeZip(Path.Combine(root, "r.zip"), null, "a.txt", "one", "sub/b.txt", "two");
+                string zip = MakeZip(Path.Combine(root, "r 1.zip"), null, "a.txt", "one", "sub/b.txt", "two");
                 Assert.True(form.UnRAR(dir, root, zip));
                 Assert.Equal("one", Read("a.txt"));
                 Assert.Equal("two", Read("sub/b.txt"));
+
+                // WinRAR refuses what isn't an archive, and the call fails.
+                string text = Path.Combine(root, "text.zip");
+                File.WriteAllText(text, "not an archive");
+                Assert.False(form.UnRAR(dir, root, text));
             }
             finally
             {
