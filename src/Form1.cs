@@ -62,7 +62,7 @@ namespace UpdateApplication
                 threadDownLoad.Start();
 
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
         }
 
@@ -73,7 +73,6 @@ namespace UpdateApplication
         {
             try
             {
-                int tryCounts = 0;
                 string programname = "";
                 //查询根目录下的升级包，删除pdb
                 string[] fileNames = Directory.GetFiles(Application.StartupPath);
@@ -106,15 +105,13 @@ namespace UpdateApplication
                 }
 
                 string destDirName = Application.StartupPath;//解压到程序当前根目录
-                bool r = false;
                 // Files are written over the install folder in place, which is why ProjectCost was
                 // stopped first: File.Create cannot replace a file it still holds open.
-                r = unZipFile(programname, destDirName);
+                bool r = unZipFile(programname, destDirName);
                 if (r)
                 {
                     try
                     {
-                        string pp = Path.GetDirectoryName(programname);
                         Process app = new Process();
                         ProcessStartInfo info = new ProcessStartInfo();
                         // The name is relative and UseShellExecute is false; the updater runs from
@@ -140,7 +137,7 @@ namespace UpdateApplication
                 }
                 Application.Exit();
             }
-            catch (Exception es)
+            catch (Exception)
             {
                 MessageBox.Show("升级包解压失败,可以手动解压...请把氿上关掉后运行‘" + Application.StartupPath + "\\UpdateApplication.exe’！！！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
@@ -157,7 +154,7 @@ namespace UpdateApplication
             // Returns an empty string when dosCommand is null, the process cannot start, or any
             // step throws.
             string output = "";     //输出字符串
-            if (dosCommand != null && dosCommand.ToString() != null)
+            if (dosCommand != null)
             {
                 Process process = new Process();     //创建进程对象
                 ProcessStartInfo startInfo = new ProcessStartInfo();
@@ -221,7 +218,6 @@ namespace UpdateApplication
                 // Fill adds rows to the caller's table without clearing it first.
                 adDBF.Fill(DBF);
                 selectsql = "select mc from Wat";//取省份名称
-                SQLiteCommand comDBF = new SQLiteCommand(selectsql, conn);
                 DataTable dtDBF = new DataTable();
                 adDBF = new SQLiteDataAdapter(selectsql, conn);
                 adDBF.Fill(dtDBF);
@@ -235,7 +231,7 @@ namespace UpdateApplication
                 conn.Close();
                 conn.Dispose();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (conn != null) conn.Dispose();
             }
@@ -294,7 +290,7 @@ namespace UpdateApplication
                     if (myRegistry != null) myRegistry.Dispose();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             // The catch sits outside the loop, so an exception returns the entries gathered up to
@@ -327,7 +323,7 @@ namespace UpdateApplication
                     result = true;//有口令的解压缩
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return result;
             }
@@ -345,11 +341,9 @@ namespace UpdateApplication
         {
             ZipInputStream s = new ZipInputStream(File.OpenRead(sourceFileName));
             ZipEntry theEntry;
-            ArrayList filetypes = new ArrayList();
             // The password is set before the first GetNextEntry, so encrypted entries are
             // decrypted as they are read.
             s.Password = Password;
-            string strPass = s.Password;
             try
             {
                 while ((theEntry = s.GetNextEntry()) != null)
@@ -374,11 +368,10 @@ namespace UpdateApplication
                             Directory.CreateDirectory(destPath);
                         }
 
-                        int b = 0;
                         // destPath always ends in a backslash, so b is found. Example: destPath
                         // C:\App\ and entry sub/a.dll give C:\App\sub/a.dll, with parent
                         // C:\App\sub.
-                        b = strFilename.LastIndexOfAny(new char[] { '\\', '/' });
+                        int b = strFilename.LastIndexOfAny(new char[] { '\\', '/' });
 
 
                         string strFilename2 = strFilename.Substring(0, b);
@@ -423,7 +416,7 @@ namespace UpdateApplication
                 }
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -494,7 +487,7 @@ namespace UpdateApplication
                 }
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result = false;
             }
@@ -528,8 +521,6 @@ namespace UpdateApplication
         /// <returns></returns>
         public bool unZipFile(string TargetFile, string fileDir)
         {
-            string strFileName = " ";
-
             bool isTrue = false;
             ZipInputStream s = null;
             try
@@ -540,7 +531,6 @@ namespace UpdateApplication
                 isTrue = true;
                 ZipEntry theEntry;
                 string strReturnUnZipFileName = fileDir;
-                string rootDir = " ";
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
                     // Entries that resolve outside fileDir are skipped before any folder is
@@ -549,13 +539,6 @@ namespace UpdateApplication
                     {
                         continue;
                     }
-                    //获取zip文件中的绝对路径、根目录
-                    rootDir = Path.GetDirectoryName(theEntry.Name);
-                    if (rootDir.IndexOf(@"\\") >= 0)
-                    {
-                        rootDir = rootDir.Substring(0, rootDir.IndexOf(@"\\") + 1);
-                    }
-
                     //获取Zip包中含有的文件的相对目录
                     string strZipDirectoryName = Path.GetDirectoryName(theEntry.Name);
 
@@ -571,12 +554,9 @@ namespace UpdateApplication
                             Directory.CreateDirectory(strReturnUnZipFileName);
                         }
                     }
-
-                    //解压之后返回的第一个文件名
                     else if (strZipDirectoryName == " " && strFilename != "")
                     {
                         strReturnUnZipFileName = fileDir;
-                        strFileName = strFilename;
                     }
                     else if (strZipDirectoryName != " " && strFilename != "")
                     {
