@@ -18,7 +18,7 @@ namespace UpdateApplication
         public static string Province = "00";
         public static DataTable DBF = new DataTable();
         /// <summary>
-        /// Copy buffer size in bytes for unzipDirectory and unZipFile.
+        /// Copy buffer size in bytes for unzipDirectory, UnZip and unZipFile.
         /// </summary>
         private int _size = 2048;
         Thread threadDownLoad = null;
@@ -468,8 +468,8 @@ namespace UpdateApplication
 
                         Directory.CreateDirectory(Path.GetDirectoryName(strNewFile));
                         streamWriter = File.Create(strNewFile);
-                        int size = 2048;
-                        byte[] data = new byte[2048];
+                        int size = _size;
+                        byte[] data = new byte[_size];
                         while (true)
                         {
                             size = s.Read(data, 0, data.Length);
