@@ -43,12 +43,12 @@ namespace UpdateApplication
                     // remaining passes.
                     for (int t = 0; t < 10; ++t)
                     {
-                        Process[] processs = Process.GetProcesses();
-                        foreach (Process pp in processs)
+                        Process[] processes = Process.GetProcesses();
+                        foreach (Process process in processes)
                         {
-                            if (pp.ProcessName == "ProjectCost" && Path.GetDirectoryName(pp.MainModule.FileName) == Application.StartupPath)
+                            if (process.ProcessName == "ProjectCost" && Path.GetDirectoryName(process.MainModule.FileName) == Application.StartupPath)
                             {
-                                pp.Kill();
+                                process.Kill();
                             }
                         }
                     }
@@ -73,7 +73,7 @@ namespace UpdateApplication
         {
             try
             {
-                string programname = "";
+                string packageFileName = "";
                 //查询根目录下的升级包，删除pdb
                 string[] fileNames = Directory.GetFiles(Application.StartupPath);
                 // Only the first name in GetFiles order that matches rxyupdatepkg_*.zip, compared
@@ -83,7 +83,7 @@ namespace UpdateApplication
                     //查询到有压缩包
                     if (Path.GetFileName(fileName).ToLower().StartsWith("rxyupdatepkg_") && Path.GetExtension(fileName).ToLower() == ".zip")
                     {
-                        programname = fileName;
+                        packageFileName = fileName;
                         break;
                     }
                 }
@@ -96,8 +96,8 @@ namespace UpdateApplication
                         File.Delete(fileName);
                 }
 
-                // programname keeps its initial value when no package matched.
-                if (programname == "")
+                // packageFileName keeps its initial value when no package matched.
+                if (packageFileName == "")
                 {
                     MessageBox.Show("未找到升级包文件,请下载程序安装包文件");
                     Application.Exit();
@@ -107,7 +107,7 @@ namespace UpdateApplication
                 string destDirName = Application.StartupPath;//解压到程序当前根目录
                 // Files are written over the install folder in place, which is why ProjectCost was
                 // stopped first: File.Create cannot replace a file it still holds open.
-                bool r = unZipFile(programname, destDirName);
+                bool r = unZipFile(packageFileName, destDirName);
                 if (r)
                 {
                     try
@@ -374,10 +374,10 @@ namespace UpdateApplication
                         int b = strFilename.LastIndexOfAny(new char[] { '\\', '/' });
 
 
-                        string strFilename2 = strFilename.Substring(0, b);
-                        if (!Directory.Exists(strFilename2))
+                        string strDirectoryName = strFilename.Substring(0, b);
+                        if (!Directory.Exists(strDirectoryName))
                         {
-                            Directory.CreateDirectory(strFilename2);
+                            Directory.CreateDirectory(strDirectoryName);
                         }
                         if (theEntry.IsDirectory)
                         {
