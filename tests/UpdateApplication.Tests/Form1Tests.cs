@@ -171,6 +171,9 @@ namespace UpdateApplication.Tests
             finally
             {
                 Registry.ClassesRoot.DeleteSubKeyTree(@"Applications\WinRAR.exe");
+                // Mono saves a changed key 3 s later, on a timer; one that fires while the
+                // runner unloads the tests hangs it, so the test outlasts the timers.
+                System.Threading.Thread.Sleep(3500);
             }
         }
     }
